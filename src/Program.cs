@@ -38,24 +38,24 @@ namespace ServiceCShapCLI
 
         // test function in C++ code side
         [DllImport("QDll.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-        static extern void echo(string message);
+        internal static extern void echo(string message);
 
         // test function in C++ code side
         [DllImport("QDll.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-        static extern int sum(int a, int b);
+        internal static extern int sum(int a, int b);
         
         [DllImport("QDll.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, PreserveSig = true)]
         [return: MarshalAs(UnmanagedType.LPStr)]
-        static extern string GetVolumePathByLunNaa(string lunNaa);
+        internal static extern string GetVolumePathByLunNaa(string lunNaa);
 
         [DllImport("QDll.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-        static extern int GetVolumesByVenderId(string venderId, out IntPtr volInfos);
+        internal static extern int GetVolumesByVenderId(string venderId, out IntPtr volInfos);
 
         [DllImport("QDll.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-        static extern int GetHostIscsiInitiatorIqns(out IntPtr hostIscsiInfos);
+        internal static extern int GetHostIscsiInitiatorIqns(out IntPtr hostIscsiInfos);
 
         // Test the native C++ code with C#
-        static VolumeInfo[] GetVolumesByVenderId(string venderId) 
+        internal static VolumeInfo[] GetVolumesByVenderId(string venderId) 
         {
             IntPtr           tmpPtr;
             int              tmpCount;
@@ -80,7 +80,10 @@ namespace ServiceCShapCLI
             IDictionary props = new Hashtable();
             props["name"] = name;
             props["port"] = port;
-            props["bindTo"] = bindIP;
+            if (bindIP != IPAddress.Any.ToString()) // bound to 0.0.0.0, Mono takes only that Host
+            {
+                props["bindTo"] = bindIP;
+            }
 
             try
             {
@@ -116,7 +119,14 @@ namespace ServiceCShapCLI
             RegisterChannel(args, "QRemoteAPI", 11169, IPAddress.Any.ToString());
 
             // starting listening port for IPv6 
-            RegisterChannel(args, "QRemoteAPIIPv6", 11169, IPAddress.IPv6Any.ToString());
+            try
+            {
+                RegisterChannel(args, "QRemoteAPIIPv6", 11169, IPAddress.IPv6Any.ToString());
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("IPv6 channel not open: " + e.Message);
+            }
             
             // Singleton mode means every client call is served by one shared QRemoteApiServer
             // instance.
